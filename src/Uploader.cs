@@ -264,7 +264,7 @@ namespace BackupBox.Agent
             {
                 try
                 {
-                    var r = New("XPOST", "/api/upload");
+                    var r = New("POST", "/api/upload");
                     r.ContentLength = len;
                     r.Timeout = 60000;          // 等响应 60 秒（备份端写盘+校验上限）
                     r.ReadWriteTimeout = 180000; // 写请求体 3 分钟
