@@ -75,7 +75,7 @@ namespace BackupBox.Agent
             RefreshStatus();
             RefreshGrid();
             // Heartbeats start only when a token exists and a server address is stored.
-            if (_uploader.HasToken && !string.IsNullOrEmpty(_txtServer.Text)) StartHeartbeat();
+            if (_uploader.HasToken && !string.IsNullOrEmpty(_txtServer.Text)) { StartHeartbeat(); HeartbeatOnce(); }
         }
 
         #region UI
@@ -649,11 +649,15 @@ namespace BackupBox.Agent
 
         private void TrayTip(string text)
         {
+            // The worker thread calls this; the balloon is shown on the UI thread, which owns the tray.
             try
             {
-                _tray.BalloonTipTitle = "BackupBox";
-                _tray.BalloonTipText = text;
-                _tray.ShowBalloonTip(2000);
+                BeginInvoke(new Action(delegate
+                {
+                    _tray.BalloonTipTitle = "BackupBox";
+                    _tray.BalloonTipText = text;
+                    _tray.ShowBalloonTip(2000);
+                }));
             }
             catch { }
         }

@@ -159,6 +159,8 @@ namespace BackupBox.Common
                 grid.Rows[i].SetValues(rows[i]);
                 grid.Rows[i].Cells[0].Tag = tags[i];
             }
+            foreach (DataGridViewColumn c in grid.Columns)
+                if (c.AutoSizeMode == DataGridViewAutoSizeColumnMode.AllCells) grid.AutoResizeColumn(c.Index);
         }
     }
 
@@ -209,7 +211,7 @@ namespace BackupBox.Common
             Dock = DockStyle.Top;
             Height = 56;
             BackColor = Theme.Text1;
-            Padding = new Padding(20, 0, 20, 0);
+            Padding = new Padding(20, 17, 20, 0);
             Label t = new Label();
             t.Text = title;
             t.Dock = DockStyle.Left;
@@ -335,6 +337,7 @@ namespace BackupBox.Common
             Panel head = new Panel();
             head.Dock = DockStyle.Top;
             head.Height = headerHeight;
+            head.Padding = new Padding(0, (headerHeight - 20) / 2, 0, 0);
             Label t = new Label();
             t.Text = title;
             t.Dock = DockStyle.Left;
@@ -343,8 +346,9 @@ namespace BackupBox.Common
             t.ForeColor = Theme.Text1;
             t.Font = new Font(FontFamily.GenericSansSerif, 11f, FontStyle.Bold);
             _sub = new Label();
-            _sub.Dock = DockStyle.Fill;
-            _sub.TextAlign = ContentAlignment.MiddleLeft;
+            _sub.Dock = DockStyle.Left;
+            _sub.AutoSize = true;
+            _sub.Padding = new Padding(8, 4, 0, 0);
             _sub.ForeColor = Theme.Text2;
             head.Controls.Add(_sub);
             head.Controls.Add(t);
