@@ -131,6 +131,18 @@ namespace BackupBox.Common
             return c;
         }
 
+        /// <summary>贴边、按文字自动定宽的标题类标签。</summary>
+        public static Label Caption(string text, DockStyle dock, float size, FontStyle style, Color fore)
+        {
+            Label l = new Label();
+            l.Text = text;
+            l.Dock = dock;
+            l.AutoSize = true;
+            l.ForeColor = fore;
+            l.Font = new Font(FontFamily.GenericSansSerif, size, style);
+            return l;
+        }
+
         public static TextBox LogBox()
         {
             TextBox t = new TextBox();
@@ -212,29 +224,11 @@ namespace BackupBox.Common
             Height = 56;
             BackColor = Theme.Text1;
             Padding = new Padding(20, 17, 20, 0);
-            Label t = new Label();
-            t.Text = title;
-            t.Dock = DockStyle.Left;
-            t.AutoSize = true;
-            t.TextAlign = ContentAlignment.MiddleLeft;
-            t.ForeColor = Color.White;
-            t.Font = new Font(FontFamily.GenericSansSerif, 13f, FontStyle.Bold);
-            _status = HeaderLabel(FontStyle.Bold);
-            _detail = HeaderLabel(FontStyle.Regular);
-            _detail.ForeColor = Theme.Disabled;
-            Controls.Add(t);
+            _status = Widgets.Caption("", DockStyle.Right, 10f, FontStyle.Bold, Color.White);
+            _detail = Widgets.Caption("", DockStyle.Right, 10f, FontStyle.Regular, Theme.Disabled);
+            Controls.Add(Widgets.Caption(title, DockStyle.Left, 13f, FontStyle.Bold, Color.White));
             Controls.Add(_status);
             Controls.Add(_detail);
-        }
-
-        private static Label HeaderLabel(FontStyle style)
-        {
-            Label l = new Label();
-            l.Dock = DockStyle.Right;
-            l.AutoSize = true;
-            l.TextAlign = ContentAlignment.MiddleRight;
-            l.Font = new Font(FontFamily.GenericSansSerif, 10f, style);
-            return l;
         }
 
         public void SetStatus(string text, string detail, Color color)
@@ -338,20 +332,10 @@ namespace BackupBox.Common
             head.Dock = DockStyle.Top;
             head.Height = headerHeight;
             head.Padding = new Padding(0, (headerHeight - 20) / 2, 0, 0);
-            Label t = new Label();
-            t.Text = title;
-            t.Dock = DockStyle.Left;
-            t.AutoSize = true;
-            t.TextAlign = ContentAlignment.MiddleLeft;
-            t.ForeColor = Theme.Text1;
-            t.Font = new Font(FontFamily.GenericSansSerif, 11f, FontStyle.Bold);
-            _sub = new Label();
-            _sub.Dock = DockStyle.Left;
-            _sub.AutoSize = true;
+            _sub = Widgets.Caption("", DockStyle.Left, 9f, FontStyle.Regular, Theme.Text2);
             _sub.Padding = new Padding(8, 4, 0, 0);
-            _sub.ForeColor = Theme.Text2;
             head.Controls.Add(_sub);
-            head.Controls.Add(t);
+            head.Controls.Add(Widgets.Caption(title, DockStyle.Left, 11f, FontStyle.Bold, Theme.Text1));
             Body.Dock = DockStyle.Fill;
             Body.BackColor = Theme.Card;
             Controls.Add(Body);

@@ -1,5 +1,6 @@
 extern alias stub;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BackupBox.Common;
@@ -44,7 +45,7 @@ namespace BackupBox.Agent.Tests
             Assert.True(_uploader.Hello().ok);
             Assert.Null(_uploader.Register(false));
             Assert.True(_uploader.HasToken);
-            Assert.Null(_uploader.Ping(new System.Collections.Generic.List<PingTaskInfo> { new PingTaskInfo { alias = "shop" } }));
+            Assert.Null(_uploader.Ping(new List<PingTaskInfo> { new PingTaskInfo { alias = "shop" } }));
             string agents = File.ReadAllText(Path.Combine(_store, "agents.json"));
             Assert.Contains(_db.Get("agent_id", ""), agents);
             Assert.Contains("front-desk", agents);

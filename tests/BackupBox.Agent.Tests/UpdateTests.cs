@@ -1,4 +1,5 @@
 extern alias stub;
+using System;
 using System.IO;
 using BackupBox.Common;
 using Xunit;
@@ -7,10 +8,21 @@ using StubServer = stub::BackupBox.ServerStub.StubServer;
 namespace BackupBox.Agent.Tests
 {
     /// <summary>The update panel against a feed served by the stand-in's /update/ folder.</summary>
-    public class UpdateTests
+    public class UpdateTests : IDisposable
     {
         readonly string _dir = Helpers.TempDir();
+        readonly int _port = Helpers.FreePort();
+        readonly StubServer _server;
 
+        public UpdateTests()
+        {
+            _server = new StubServer(Path.Combine(_dir, "store"), false);
+            _server.Start(_port);
+        }
+
+        public void Dispose() { _server.Stop(); }
+
+        /// <summary>Publishes a feed naming `newest` and a 1.0.1 file, and builds the panel of a 1.0.0 program.</summary>
         UpdatePanel Panel(string newest, string sha)
         {
             string feed = Path.Combine(_dir, "store", "update");
@@ -18,14 +30,12 @@ namespace BackupBox.Agent.Tests
             File.WriteAllText(Path.Combine(feed, "backupbox-agent-1.0.1.exe"), "new program");
             File.WriteAllText(Path.Combine(feed, "backupbox-agent.json"),
                 "{\"version\":\"" + newest + "\",\"url\":\"backupbox-agent-1.0.1.exe\",\"sha256\":\"" + sha + "\"}");
-            int port = Helpers.FreePort();
-            new StubServer(Path.Combine(_dir, "store"), false).Start(port);
             return new UpdatePanel(new UpdateOptions
             {
                 App = "backupbox-agent",
                 CurrentVersion = "1.0.0",
                 MainExe = "backupbox-agent.exe",
-                GetSetting = (k, d) => k == "update_url" ? "http://127.0.0.1:" + port + "/update/" : d,
+                GetSetting = (k, d) => k == "update_url" ? "http://127.0.0.1:" + _port + "/update/" : d,
                 SetSetting = delegate { },
                 Log = delegate { },
                 RequestExit = delegate { },
