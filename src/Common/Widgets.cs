@@ -112,10 +112,7 @@ namespace BackupBox.Common
 
         public static DataGridViewColumn ColFit(string name, string header, int minWidth)
         {
-            DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn();
-            c.Name = name;
-            c.HeaderText = header;
-            c.MinimumWidth = minWidth;
+            DataGridViewColumn c = Col(name, header, minWidth, minWidth, false);
             c.AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCells;
             return c;
         }
