@@ -549,6 +549,9 @@ namespace BackupBox.Agent
         private void ScheduleTick()
         {
             if (!_uploader.HasToken) return;
+            // A queued or running backup writes its next run only when it ends, so nothing is queued
+            // again until the worker is idle.
+            if (System.Threading.Interlocked.CompareExchange(ref _workerRunning, 0, 0) != 0 || PendingCount() > 0) return;
             DateTime now = DateTime.Now;
             foreach (TaskRow t in _db.List())
             {

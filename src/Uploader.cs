@@ -14,7 +14,7 @@ namespace BackupBox.Agent
         public Uploader(TaskDb db)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errs) => true; // 信任自签名证书
+            ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errs) => errs == System.Net.Security.SslPolicyErrors.None; // 只认受信任的证书
             _db = db;
         }
 

@@ -1,6 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using BackupBox.Common;
 using Xunit;
@@ -66,6 +70,35 @@ namespace BackupBox.Agent.Tests
                 Assert.Equal("10:00 gone", g.Rows[1].Cells[7].Value);
                 Assert.Equal(b.Id.ToString(), g.Rows[1].Cells[0].Tag);
             }
+        }
+
+        [Fact]
+        public void ScheduleDoesNotQueueADueTaskAgainWhileItsBackupRuns()
+        {
+            string dir = Helpers.TempDir();
+            TaskDb db = new TaskDb(Path.Combine(dir, "agent.db"));
+            db.Add(new TaskRow { Alias = "shop", Path = Helpers.MakeDb(Path.Combine(dir, "shop.db"), 1, 10), IntervalHours = 6 });
+            // A backup end that takes connections and never answers keeps the backup running.
+            TcpListener end = new TcpListener(IPAddress.Loopback, 0);
+            end.Start();
+            db.Set("server_url", "127.0.0.1:" + ((IPEndPoint)end.LocalEndpoint).Port);
+            db.Set("agent_id", "a1");
+            db.Set("token", "t1");
+            try
+            {
+                using (MainForm f = NewWindow(dir))
+                {
+                    MethodInfo tick = typeof(MainForm).GetMethod("ScheduleTick", BindingFlags.NonPublic | BindingFlags.Instance);
+                    MethodInfo pending = typeof(MainForm).GetMethod("PendingCount", BindingFlags.NonPublic | BindingFlags.Instance);
+                    tick.Invoke(f, null);
+                    for (int i = 0; i < 250 && (int)pending.Invoke(f, null) > 0; i++) Thread.Sleep(20);
+                    Assert.Equal(0, (int)pending.Invoke(f, null)); // the worker took it
+
+                    tick.Invoke(f, null); // the next minute, the backup still running
+                    Assert.Equal(0, (int)pending.Invoke(f, null));
+                }
+            }
+            finally { end.Stop(); }
         }
     }
 }
