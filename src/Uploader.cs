@@ -202,11 +202,11 @@ namespace BackupBox.Agent
                 // 分块上传（8MB/块）
                 using (var fs = new FileStream(snapFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    var cbuf = new byte[8388608];
+                    var cbuf = new byte[Protocol.ChunkSize];
                     for (int i = 0; i < total; i++)
                     {
                         if (have.Contains(i)) continue; // 续传：备份端已有此块
-                        fs.Position = (long)i * 8388608;
+                        fs.Position = (long)i * Protocol.ChunkSize;
                         int read = fs.Read(cbuf, 0, cbuf.Length);
                         SendChunkBytes(uid, t, filename, sha, size, i, total, cbuf, read);
                     }
@@ -250,8 +250,8 @@ namespace BackupBox.Agent
         {
             using (var fs = new FileStream(snapFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                fs.Position = (long)idx * 8388608;
-                var buf = new byte[8388608];
+                fs.Position = (long)idx * Protocol.ChunkSize;
+                var buf = new byte[Protocol.ChunkSize];
                 int len = fs.Read(buf, 0, buf.Length);
                 SendChunkBytes(uid, t, filename, sha, size, idx, total, buf, len);
             }
