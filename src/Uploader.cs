@@ -29,7 +29,7 @@ namespace BackupBox.Agent
 
         public bool HasToken { get { return !string.IsNullOrEmpty(_db.Get("token", "")); } }
 
-        private HttpWebRequest New(string method, string path)
+        private HttpWebRequest NewRequest(string method, string path)
         {
             var r = (HttpWebRequest)WebRequest.Create(Base + path);
             r.Method = method;
@@ -131,7 +131,7 @@ namespace BackupBox.Agent
             if (!HasToken) return "本机还没有令牌（先注册或手动绑定）";
             try
             {
-                HttpWebRequest r = New("POST", "/api/ping");
+                HttpWebRequest r = NewRequest("POST", "/api/ping");
                 r.ContentType = "application/json"; r.Timeout = 15000;
                 string body = JsonConvert.SerializeObject(new PingRequest
                 {
@@ -238,7 +238,7 @@ namespace BackupBox.Agent
         {
             try
             {
-                var r = New("GET", "/api/upload-status?upload_id=" + Uri.EscapeDataString(uid));
+                var r = NewRequest("GET", "/api/upload-status?upload_id=" + Uri.EscapeDataString(uid));
                 r.Headers["X-Alias"] = alias;
                 r.Timeout = 15000;
                 using (var resp = r.GetResponse()) return JsonConvert.DeserializeObject<UploadStatusResponse>(ReadResp(resp));
@@ -264,7 +264,7 @@ namespace BackupBox.Agent
             {
                 try
                 {
-                    var r = New("POST", "/api/upload");
+                    var r = NewRequest("POST", "/api/upload");
                     r.ContentLength = len;
                     r.Timeout = 60000;          // 等响应 60 秒（备份端写盘+校验上限）
                     r.ReadWriteTimeout = 180000; // 写请求体 3 分钟
